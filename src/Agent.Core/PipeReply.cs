@@ -10,13 +10,15 @@ namespace Agent.Core;
 /// </summary>
 public static class PipeClient
 {
+    public const string PipeName = "priterix-field-agent";
+
     /// <summary>
     /// Returns a failed response instead of throwing when the service is absent, closes the pipe,
     /// or replies with JSON null.
     /// </summary>
     public static async Task<PipeResponse> SendAsync(PipeRequest request, int timeoutMs = 60000)
     {
-        using var pipe = new NamedPipeClientStream(".", "priterix-field-agent", PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         // ConnectAsync(int) waits up to 3 s, and only its timeout is turned into a message. Other
         // connect errors propagate.
         try { await pipe.ConnectAsync(3000); }

@@ -35,7 +35,7 @@ public sealed class TailscaleController
         return "the Tailscale service would not start";
     }
 
-    private static (bool Ok, string Output) RunTool(string exe, string args)
+    internal static (bool Ok, string Output) RunTool(string exe, string args)
     {
         try
         {

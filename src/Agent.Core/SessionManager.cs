@@ -312,6 +312,8 @@ public sealed class SessionManager : IAsyncDisposable
         _session = null;
         // Reset here, since RollbackAsync clears routes in Tailscale but not this list.
         _sharing = new List<string>();
+        // The address was put back, so the device is forgotten with it.
+        _equipmentIp = null; _ourIp = null; _reach = null;
         _heartbeats = 0;
         _log("disconnected");
     }
@@ -519,7 +521,7 @@ public sealed class SessionManager : IAsyncDisposable
     /// <summary>
     /// An up adapter carrying the default route.
     /// </summary>
-    private static string? DetectedInternetAdapter()
+    internal static string? DetectedInternetAdapter()
     {
         var routed = NetworkInspector.DefaultRouteInterfaces();
 
