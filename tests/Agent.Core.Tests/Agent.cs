@@ -63,7 +63,7 @@ public sealed class Agent : IDisposable
     /// <summary>Polls until <paramref name="done"/> holds (a heartbeat is 15 s apart), and returns the last value read.</summary>
     public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)
     {
-        var end = DateTime.UtcNow.AddSeconds(25);
+        var end = DateTime.UtcNow.AddSeconds(35);
         T value;
         while (!done(value = await read()) && DateTime.UtcNow < end) await Task.Delay(500);
         return value;
