@@ -61,13 +61,15 @@ agent.MapPost("heartbeat", (Beat beat, HttpContext ctx) =>
 agent.MapPost("remote", (RemoteAnswer a, HttpContext ctx) =>
 {
     if (Session(ctx) is not { } v) return Detail(401, "Not signed in.");
-    v.Remote = a.Action switch
+    Remote? answer = a.Action switch
     {
         "allow" => v.Remote with { State = a.Mode == "control" ? "controlling" : "watching", Mode = a.Mode },
         "deny" or "stop" => v.Remote with { State = "off" },
-        _ => null!,
+        _ => null,
     };
-    return v.Remote is null ? Detail(400, $"Unknown action {a.Action}.") : Results.Ok(v.Remote);
+    if (answer is null) return Detail(400, $"Unknown action {a.Action}.");
+    v.Remote = answer;
+    return Results.Ok(answer);
 });
 
 agent.MapGet("chat", (HttpContext ctx) =>
