@@ -59,12 +59,13 @@ public sealed class AddressManager
         return Task.CompletedTask;
     }
 
-    /// <summary>The PendingRestore a previous session left, now restored and cleared; null when none was left.</summary>
+    /// <summary>The PendingRestore a previous session left, now restored and cleared; null when none was left,
+    /// or when netsh could not put it back and it is kept for the next start.</summary>
     public async Task<PendingRestore?> RestoreLeftoversAsync(CancellationToken ct)
     {
         var left = await LoadPendingAsync(ct);
         if (left is null) return null;
-        await RestoreAsync(left, ct);
+        if (!await RestoreAsync(left, ct)) return null;
         await ClearPendingAsync();
         return left;
     }

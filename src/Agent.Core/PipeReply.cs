@@ -30,16 +30,16 @@ public static class PipeClient
         await pipe.WriteAsync(payload);
         await pipe.FlushAsync();
 
-        // The timeout covers only the read of the reply. When it elapses, ReadAsync throws
+        // The timeout covers only the read of the reply. When it elapses, CopyToAsync throws
         // OperationCanceledException to the caller.
         using var cts = new CancellationTokenSource(timeoutMs);
-        var buffer = new byte[16384];
-        // A single read is taken as the whole reply, up to 16 KiB.
-        int read = await pipe.ReadAsync(buffer, cts.Token);
+        using var buffer = new MemoryStream();
+        // The reply is read until the service ends the pipe, however many reads that takes.
+        await pipe.CopyToAsync(buffer, cts.Token);
         // Zero bytes means the service ended the pipe without answering.
-        if (read == 0) return PipeResponse.Fail("The service closed the connection.");
+        if (buffer.Length == 0) return PipeResponse.Fail("The service closed the connection.");
 
-        return JsonSerializer.Deserialize<PipeResponse>(Encoding.UTF8.GetString(buffer, 0, read))
+        return JsonSerializer.Deserialize<PipeResponse>(Encoding.UTF8.GetString(buffer.ToArray()))
                ?? PipeResponse.Fail("The service sent an empty reply.");
     }
 }

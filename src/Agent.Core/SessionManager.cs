@@ -27,6 +27,7 @@ public sealed class SessionManager : IAsyncDisposable
     private PendingRestore? _restore;
     private RemoteControl _remote = new();
     private CancellationTokenSource? _beat;
+    private Task? _beatLoop;
     private int _heartbeats;
     private string? _lastError;
     private string? _equipmentIp;
@@ -74,8 +75,14 @@ public sealed class SessionManager : IAsyncDisposable
         // subnet is live.
         _sharing = await DecideSharingAsync(ct);
 
-        var (ok, output) = await _tailscale.UpAsync(
-            _session.Tailscale.LoginServer, _session.Tailscale.AuthKey, _sharing, ct);
+        bool ok; string output;
+        // A join that throws or is cancelled fails like any other, so it is rolled back below too.
+        try
+        {
+            (ok, output) = await _tailscale.UpAsync(
+                _session.Tailscale.LoginServer, _session.Tailscale.AuthKey, _sharing, ct);
+        }
+        catch (Exception ex) { (ok, output) = (false, ex.Message); }
         if (!ok)
         {
             // Undo what was set up so far, so the next attempt starts clean.
@@ -293,11 +300,12 @@ public sealed class SessionManager : IAsyncDisposable
 
     public async Task StopAsync(CancellationToken ct = default)
     {
+        // Cancelled first so the heartbeat stops reconciling routes while they are being torn
+        // down, and waited for, so that it changes nothing from here on.
+        _beat?.Cancel();
+        try { if (_beatLoop is not null) await _beatLoop; } catch (OperationCanceledException) { }
         _chat = null;
         _remote = new RemoteControl();
-        // Cancelled first so the heartbeat stops reconciling routes while they are being torn
-        // down.
-        _beat?.Cancel();
 
         // Tell the control plane first, while the credential works (and so
         // does the tailnet path that carries this request).
@@ -333,8 +341,13 @@ public sealed class SessionManager : IAsyncDisposable
 
         if (_restore is not null)
         {
-            // Restores whatever AssignAsync changed on this session's connection.
-            await _addresses.RestoreAsync(_restore, ct);
+            // Restores whatever AssignAsync changed on this session's connection. When that fails,
+            // _restore and the saved record are kept, so start-up recovery tries again.
+            if (!await _addresses.RestoreAsync(_restore, ct))
+            {
+                _log($"could not put the network settings on {_restore.InterfaceName} back");
+                return;
+            }
             _log($"network settings on {_restore.InterfaceName} put back");
             _restore = null;
         }
@@ -393,7 +406,7 @@ public sealed class SessionManager : IAsyncDisposable
         _beat = new CancellationTokenSource();
         var token = _beat.Token;
 
-        _ = Task.Run(async () =>
+        _beatLoop = Task.Run(async () =>
         {
             // The loop also ends when the session is cleared, even without cancellation.
             while (!token.IsCancellationRequested && _session is not null)

@@ -49,7 +49,8 @@ public sealed class TailscaleController
             using var proc = Process.Start(psi);
             if (proc is null) return (false, "");
 
-            // Stderr is redirected but never read, so only stdout is returned.
+            // Stderr is drained alongside but not returned, so only stdout is returned.
+            _ = proc.StandardError.ReadToEndAsync();
             var output = proc.StandardOutput.ReadToEnd();
             // Waits up to 20 seconds; a timeout counts as failure.
             return (proc.WaitForExit(20000) && proc.ExitCode == 0, output);
@@ -150,11 +151,14 @@ public sealed class TailscaleController
         };
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var proc = Process.Start(psi) ?? throw new AgentException("Could not start the connection software.");
+        // A caller that gives up takes the CLI down with it, rather than leave it running unmanaged.
+        using var kill = ct.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
 
-        // Stdout is read to its end before stderr, so a child that fills the stderr buffer first
-        // could stall the run.
-        var stdout = await proc.StandardOutput.ReadToEndAsync(ct);
+        // Both streams are read at once, so a child that fills the stderr buffer first cannot stall
+        // the run.
+        var stdoutRead = proc.StandardOutput.ReadToEndAsync(ct);
         var stderr = await proc.StandardError.ReadToEndAsync(ct);
+        var stdout = await stdoutRead;
         await proc.WaitForExitAsync(ct);
         var combined = (stdout + stderr).Trim();
         return (proc.ExitCode == 0, combined);

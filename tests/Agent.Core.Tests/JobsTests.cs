@@ -249,6 +249,16 @@ public sealed class JobsTests(Agent agent)
         Assert.Contains("routes=''", Agent.Kept("tailscale"));
         Assert.DoesNotContain("inet ", Agent.Sh("ip -4 addr show eq0"));
         Assert.Empty(Agent.Sh("pgrep -x vncserver"));
+
+        // An address that cannot be put back, its adapter pulled out, is left for the next start.
+        await agent.Connect();
+        await Agent.SetAddress("10.77.0.50");
+        Agent.Sh("ip link del eq0");
+        await agent.Disconnect();
+        var logged = Agent.Log.Length;
+        agent.Stop();
+        agent.Start();
+        Assert.Contains("undid a network setting left by a previous session on eq0", Agent.Log[logged..]);
     }
 
     [Fact]
