@@ -431,7 +431,7 @@ public sealed class SessionManager : IAsyncDisposable
                     var remote = await _symebex.HeartbeatAsync(_session.SessionToken, new Heartbeat
                     {
                         MachineName = Environment.MachineName,
-                        AgentVersion = "agent-0.1",
+                        AgentVersion = SymebexClient.AgentVersion,
                         Internet = new InternetStatus { Adapter = InternetAdapterName(), Quality = "unknown", Protected = false },
                         Sharing = _sharing,
                     }, token);
