@@ -79,7 +79,7 @@ public sealed class SymebexClient
         string sessionToken, string action, string? mode = null, CancellationToken ct = default)
     {
         // "mode" is sent only when given, so the backend never sees an explicit null mode.
-        object body = mode is null ? (object)new { action } : new { action, mode };
+        object body = mode is null ? new { action } : new { action, mode };
         using var req = new HttpRequestMessage(HttpMethod.Post, "api/v1/field-agent/remote")
         {
             Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"),

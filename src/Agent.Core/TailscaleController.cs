@@ -160,8 +160,7 @@ public sealed class TailscaleController
         var stderr = await proc.StandardError.ReadToEndAsync(ct);
         var stdout = await stdoutRead;
         await proc.WaitForExitAsync(ct);
-        var combined = (stdout + stderr).Trim();
-        return (proc.ExitCode == 0, combined);
+        return (proc.ExitCode == 0, (stdout + stderr).Trim());
     }
 
     private static void RestrictToAdministrators(string path)
