@@ -181,7 +181,6 @@ public static class NetworkInspector
                 string trimmed = line.Trim();
                 // "BSSID" lines also start with letters; require the exact key before the colon.
                 int colon = trimmed.IndexOf(':');
-                // The key must be exactly "SSID". A line whose key is "BSSID" fails this test.
                 if (colon > 0 && trimmed[..colon].Trim().Equals("SSID", StringComparison.OrdinalIgnoreCase))
                 {
                     string ssid = trimmed[(colon + 1)..].Trim();
@@ -213,7 +212,7 @@ public static class NetworkInspector
     }
 
     /// <summary>
-    /// Pick the managed machine's own address when the device's won't do.
+    /// Pick this computer's own address when the device's won't do.
     /// Only the last octet changes: .100, or .101 if the device itself is .100.
     /// </summary>
     public static string PickOurAddress(string deviceIp)

@@ -94,7 +94,7 @@ public sealed class SymebexClient
         return JsonSerializer.Deserialize<RemoteControl>(text);
     }
 
-    /// <summary>Messages waiting for the family. A quick read; null when the backend refuses.</summary>
+    /// <summary>Messages waiting for the technician. A quick read; null when the backend refuses.</summary>
     public async Task<ChatSummary?> ChatAsync(string sessionToken, CancellationToken ct = default)
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, "api/v1/field-agent/chat");
@@ -107,10 +107,10 @@ public sealed class SymebexClient
         return JsonSerializer.Deserialize<ChatSummary>(await resp.Content.ReadAsStringAsync(ct));
     }
 
-    // ---------------------------------------------------- sending the equipment's screen
+    // -------------------------------------------------- sending this computer's screen
 
     /// <summary>
-    /// Tell the backend where the equipment's screen can be reached, or why it cannot.
+    /// Tell the backend where this computer's screen can be reached, or why it cannot.
     /// </summary>
     public async Task ScreenAsync(
         string sessionToken, string host, int port, string password,
